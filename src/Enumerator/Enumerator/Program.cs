@@ -13,6 +13,61 @@ namespace LoopBack
             Test
         };
 
+        static void Main(string[] args)
+        {
+            Level level = Level.None;
+            if (args.Length == 1)
+            {
+                switch (args[0])
+                {
+                    case "/p": level = Level.Prog; break;
+                    case "/d": level = Level.Diag; break;
+                    case "/t": level = Level.Test; break;
+                }
+            }
+            if (level == Level.None)
+            {
+                OutputAcceptedCommandArguments();
+                ExitProgram(1);
+            }
+
+            FTDI myFtdiDevice = new FTDI();
+            uint ftdiDeviceCount = 0;
+            FTDI.FT_STATUS ftStatus = myFtdiDevice.GetNumberOfDevices(ref ftdiDeviceCount);
+            if (ftStatus != FTDI.FT_STATUS.FT_OK || ftdiDeviceCount == 0)
+            {
+                Console.WriteLine("No FTDI device found.");
+                ExitProgram(1);
+            }
+
+            ftStatus = myFtdiDevice.OpenByIndex(0);
+            if (ftStatus != FTDI.FT_STATUS.FT_OK)
+            {
+                Console.WriteLine("FT STATUS failure opening device, value = {0}", ftStatus);
+                ExitProgram(1);
+            }
+
+            bool success = level == Level.Prog ? SetProgMode(myFtdiDevice) : SetDiagMode(myFtdiDevice);
+            success = success && ResetDevice(myFtdiDevice);
+            string comPortName = null;
+            if (success && level == Level.Test)
+            {
+                ftStatus = myFtdiDevice.GetCOMPort(out comPortName);
+                if (ftStatus != FTDI.FT_STATUS.FT_OK)
+                {
+                    Console.WriteLine("FT STATUS failure getting COM port, value = {0}", ftStatus);
+                    success = false;
+                }
+            }
+            myFtdiDevice.Close();
+
+            if (success && level == Level.Test)
+            {
+                success = ReadFromSerialPort(comPortName);
+            }
+            ExitProgram(success ? 0 : 1);
+        }
+
         private static void ExitProgram(int code = 0)
         {
             Console.WriteLine("Press any key to exit.");
