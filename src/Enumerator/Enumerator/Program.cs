@@ -149,7 +149,7 @@ namespace LoopBack
                 Console.WriteLine("Delaying 7 seconds for PCX processor to get through basic setup.");
                 System.Threading.Thread.Sleep(7000);
                 Console.WriteLine("Open serial port.");
-                System.IO.Ports.SerialPort serialPort1 = new System.IO.Ports.SerialPort(comPortName);
+                using System.IO.Ports.SerialPort serialPort1 = new System.IO.Ports.SerialPort(comPortName);
 
                 // Set the serial port configurable stuffing.
                 serialPort1.BaudRate = 57600;
