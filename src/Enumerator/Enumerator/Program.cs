@@ -180,14 +180,7 @@ namespace LoopBack
                 int haveRead = 0;        // how many in total came back
 
                 // Wait Serial response (read timeout set to 500ms above)
-                try
-                {
-                    readBuffer[haveRead++] = (byte)serialPort1.ReadByte();
-                }
-                catch (TimeoutException t)
-                {
-                    throw t;
-                }
+                readBuffer[haveRead++] = (byte)serialPort1.ReadByte();
 
                 while (serialPort1.BytesToRead > 0 && haveRead < SERIAL_CHUNK_SIZE - 1)
                 {
